@@ -315,9 +315,9 @@ namespace QuavoVel
                         if (statusByProcess[process] == ProcessStatus.NOT_STARTED)
                         {
                             // start the process
+                            statusByProcess.TryUpdate(process, ProcessStatus.IN_PROGRESS, ProcessStatus.NOT_STARTED);
                             process.Start();
                             process.BeginOutputReadLine();
-                            statusByProcess.TryUpdate(process, ProcessStatus.IN_PROGRESS, ProcessStatus.NOT_STARTED);
                             break;
                         }
                     }
