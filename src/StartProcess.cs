@@ -217,7 +217,11 @@ namespace QuavoVel
 
         private int AggregateReturnCodes(List<ReturnCode> returnValues)
         {
-            if (returnValues.TrueForAll(Succeeded))
+            if (returnValues.Contains(ReturnCode.ARGUMENT_MISSING))
+            {
+                return ARGUMENT_MISSING;
+            }
+            else if (returnValues.TrueForAll(Succeeded))
             {
                 return ALL_SUCCEEDED;
             }
@@ -330,7 +334,7 @@ namespace QuavoVel
             List<ReturnCode> returnValues = new List<ReturnCode>();
 
             // With no runnable commands, for example when only a count and an xml path were given,
-            // the batch is judged from this single placeholder entry.
+            // this single entry makes the batch report ARGUMENT_MISSING and the usage line.
             if (statusByProcess.Count == 0)
             {
                 returnValues.Add(ReturnCode.ARGUMENT_MISSING);
