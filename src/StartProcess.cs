@@ -190,7 +190,8 @@ namespace QuavoVel
                     // FileShare.ReadWrite lets the ruleset be opened even while another process
                     // has it open for writing.
                     FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    xRead = XmlReader.Create(fs);
+                    // CloseInput makes closing the reader close the file too, also in the catch.
+                    xRead = XmlReader.Create(fs, new XmlReaderSettings { CloseInput = true });
 
                     // The codes are read before the streams are closed. On an error, codes loaded
                     // so far stay in effect and the batch still runs.
