@@ -42,8 +42,8 @@ namespace QuavoVel
        
         static int Main(string[] args)
         {
-            // Overwritten on every path, and 9001 equals ALL_FAILED.
-            int retVal = 9001;
+            // Overwritten on every path.
+            int retVal = ALL_FAILED;
 
             if(args.Length == 0)
             {
@@ -62,7 +62,7 @@ namespace QuavoVel
                     // Any exception raised while building the processes or waiting for them,
                     // including a command that fails to start, is reported as
                     // PROCESS_START_FAILED.
-                    retVal = -9001;
+                    retVal = PROCESS_START_FAILED;
                 }
             }
 
