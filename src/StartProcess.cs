@@ -121,8 +121,7 @@ namespace QuavoVel
             // The configuration file is always looked for next to the executable, not in the
             // working directory.
             configurationPath = directoryPath + @"\EPBatchFacility.xml";
-            ConfigurationManager config = ConfigurationManager.Instance;
-            config.Initialize(configurationPath);
+            ConfigurationManager.Instance.Initialize(configurationPath);
 
             foreach (string commandLine in args)
             {
@@ -136,7 +135,7 @@ namespace QuavoVel
                 // Skips the ruleset path so it is not run as a command. Any argument ending in
                 // ".xml" that is also a suffix of the last argument is skipped here, not only the
                 // last argument itself.
-                if (args[args.Length - 1].ToString().EndsWith(commandLine) && commandLine.EndsWith(".xml"))
+                if (args[args.Length - 1].EndsWith(commandLine) && commandLine.EndsWith(".xml"))
                     continue;
 
                 string filename = commandLine.Trim();
@@ -180,9 +179,9 @@ namespace QuavoVel
             }
 
 
-            if (args[args.Length - 1].ToString().EndsWith(".xml"))
+            if (args[args.Length - 1].EndsWith(".xml"))
             {
-                string fileName = args[args.Length - 1].ToString();
+                string fileName = args[args.Length - 1];
 
                 XmlReader xRead = null;
                 try
