@@ -285,11 +285,11 @@ namespace QuavoVel
                 }
             }
 
-            XmlElement partalTimeCodeParent = Ruleset["StartProcess"]["PartialSuccess"];
+            XmlElement partialSuccessCodeParent = Ruleset["StartProcess"]["PartialSuccess"];
 
-            if (partalTimeCodeParent != null)
+            if (partialSuccessCodeParent != null)
             {
-                foreach (XmlElement partialCodeNode in partalTimeCodeParent.ChildNodes)
+                foreach (XmlElement partialCodeNode in partialSuccessCodeParent.ChildNodes)
                 {
                     PartialSuccessCodes.Add(Convert.ToInt32(partialCodeNode.InnerText));
                 }
@@ -420,8 +420,8 @@ namespace QuavoVel
             // Empty lines are not echoed, and neither is the null that arrives when output ends.
             if (!string.IsNullOrEmpty(e.Data))
             {
-                Process justTerminatedProc = (Process)sender;
-                Console.WriteLine("[" + justTerminatedProc.Id.ToString() + "] " + e.Data); 
+                Process outputProc = (Process)sender;
+                Console.WriteLine("[" + outputProc.Id.ToString() + "] " + e.Data); 
             }
         }
     }
