@@ -200,7 +200,6 @@ namespace QuavoVel
                     LoadStatusCodes();
 
                     xRead.Close();
-                    fs.Close();
                 }
                 catch (Exception ex)
                 {
